@@ -1,0 +1,7 @@
+namespace CountStockMobile.ViewModels
+{
+    public class BaseViewModel
+    {
+        public string Title { get; set; }
+    }
+}
