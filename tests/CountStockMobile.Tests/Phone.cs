@@ -19,7 +19,8 @@ using Xunit;
 namespace CountStockMobile.Tests
 {
     // A phone for one test: the app in a documents folder of its own, its server set to this machine and a port
-    // of the test's own; the test's thread is the main thread, and it acts as a user does.
+    // of the test's own; the test's thread is the main thread, and it acts as a user does. Nothing that the app
+    // queues for the main thread (the Dashboard's timer among it) runs until the test runs the main thread.
     public sealed class Phone : IDisposable
     {
         public readonly string Documents = Path.Combine(Path.GetTempPath(), "csm-" + Guid.NewGuid().ToString("N"));
@@ -43,7 +44,6 @@ namespace CountStockMobile.Tests
         {
             App = new App();
             App.SendStart();
-            Pump(100);
             return this;
         }
 
@@ -56,13 +56,21 @@ namespace CountStockMobile.Tests
             }
         }
 
-        public static int FreePort()
+        // A port that nothing uses, within Settings' 1-9000.
+        static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            for (int port = new Random().Next(5001, 8000); ; port++)
+            {
+                try
+                {
+                    new UdpClient(port).Close();
+                    var listener = new TcpListener(IPAddress.Any, port);
+                    listener.Start();
+                    listener.Stop();
+                    return port;
+                }
+                catch (SocketException) { }
+            }
         }
 
         public Page Top => App.VisiblePage;
@@ -75,17 +83,16 @@ namespace CountStockMobile.Tests
             return (e as Label)?.Text ?? (e as Entry)?.Text;
         }
 
-        public void Tab(int index)
+        public Phone Tab(int index)
         {
             var tabs = (TabbedPage)App.MainPage;
             tabs.CurrentPage = tabs.Children[index];
-            Pump(50);
+            return this;
         }
 
         public void Tap(string name)
         {
             Named<Button>(name).SendClicked();
-            Pump(50);
         }
 
         public void Type(string name, string text)
@@ -98,13 +105,11 @@ namespace CountStockMobile.Tests
         public void Enter(string name)
         {
             Named<Entry>(name).SendCompleted();
-            Pump(50);
         }
 
         public void Row(int index)
         {
             Top.Descendants().OfType<ListView>().First().NotifyRowTapped(index);
-            Pump(50);
         }
 
         // Runs the main thread for a while.

@@ -1,0 +1,133 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using CountStockMobile.Models;
+using CountStockMobile.Services;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace CountStockMobile.Tests
+{
+    // The app beside the server stand-in, on this machine.
+    public class SyncTests
+    {
+        static CountStockServer Server(Phone phone, out string inbox)
+        {
+            inbox = phone.Documents + "-inbox";
+            Phone.StockList(phone.Documents + "-stock.sqlite");
+            var server = new CountStockServer(phone.Documents + "-stock.sqlite", inbox, phone.Port);
+            server.Start();
+            return server;
+        }
+
+        static Phone Online(Phone phone)
+        {
+            phone.Start();
+            Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online" && phone.Text("lblLocations") == "3"));
+            return phone;
+        }
+
+        [Fact]
+        public void ConnectShowsOnlineAndTheLicenceRefusalOnce()
+        {
+            using (var phone = new Phone())
+            {
+                Server(phone, out _);
+                phone.Start();
+                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
+                Assert.True(phone.WaitFor(() => phone.Shown.Any()));
+                phone.Pump(5500);
+                Assert.Equal("Alert Error: Device not Authenticated. You have used up all device licenses. Please contact your software vendor to expand your license [OK]", phone.Shown.Single());
+                Assert.Equal("Online", phone.Text("lblServerStatus"));
+            }
+        }
+
+        [Fact]
+        public void GetStocklistOnTheFirstConnectionAndOnTheButton()
+        {
+            using (var phone = new Phone())
+            {
+                Server(phone, out _);
+                Online(phone);
+                Assert.Equal("5", phone.Text("lblStockItems"));
+                using (var connection = new SqliteConnection("Data Source=" + phone.Documents + "-stock.sqlite;Pooling=False"))
+                {
+                    connection.Open();
+                    new SqliteCommand("INSERT INTO Locations VALUES ('Cellar')", connection).ExecuteNonQuery();
+                }
+                phone.Tap("btnGetStockList");
+                Assert.True(phone.WaitFor(() => phone.Text("lblLocations") == "4"));
+                Assert.Contains("Cellar", clsData.GetLocations());
+            }
+        }
+
+        [Fact]
+        public void SendStockCountSendsEveryCountAndArchivesItOnceAcknowledged()
+        {
+            using (var phone = new Phone())
+            {
+                Server(phone, out string inbox);
+                Online(phone);
+                clsData.CreateNewStockFile("First", "Shop");
+                clsData.CreateNewStockFile("Second", "Storeroom");
+                Assert.True(phone.WaitFor(() => phone.Text("lblActiveStockCounts") == "2"));
+
+                clsSettings.boolIsCreatingStocktake = true;
+                phone.Tap("btnSendStocktake");
+                phone.Pump(1000);
+                Assert.False(Directory.Exists(inbox));
+
+                clsSettings.boolIsCreatingStocktake = false;
+                phone.Tap("btnSendStocktake");
+                Assert.True(phone.WaitFor(() => phone.Text("lblActiveStockCounts") == "0"));
+                string[] sent = Directory.GetFiles(inbox, "*.sqlite", SearchOption.AllDirectories).Select(f => f.Substring(inbox.Length + 1)).OrderBy(f => f).ToArray();
+                Assert.Equal(new[] { "Shop/", "Storeroom/" }, sent.Select(f => f.Substring(0, f.IndexOf('/') + 1)));
+                Assert.Equal(sent.Select(f => f.Insert(f.IndexOf('/'), "/Archive")), Directory.GetFiles(phone.Documents + "/Stocktakes", "*.sqlite", SearchOption.AllDirectories).Select(f => f.Substring(phone.Documents.Length + 12)).OrderBy(f => f));
+                Assert.Equal(File.ReadAllBytes(Directory.GetFiles(inbox + "/Shop")[0]), File.ReadAllBytes(Directory.GetFiles(phone.Documents + "/Stocktakes/Shop/Archive")[0]));
+            }
+        }
+
+        [Fact]
+        public void TheServerAskingMakesTheAppSendItsCounts()
+        {
+            using (var phone = new Phone())
+            {
+                CountStockServer server = Server(phone, out string inbox);
+                Online(phone);
+                clsData.CreateNewStockFile("Asked", "Warehouse");
+                server.AskForStockCounts();
+                Assert.True(phone.WaitFor(() => Directory.Exists(phone.Documents + "/Stocktakes/Warehouse/Archive")));
+                Assert.Single(Directory.GetFiles(inbox + "/Warehouse", "* Asked.sqlite"));
+                Assert.Empty(Directory.GetFiles(phone.Documents + "/Stocktakes/Warehouse"));
+            }
+        }
+
+        [Fact]
+        public void AutoDiscoverFindsTheServerAndSaveConnectsThere()
+        {
+            foreach (NetworkInterface up in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up))
+                Assert.True(up.Name == "lo" || up.Name.StartsWith("csmveth"), up.Name + " is up: Auto Discover broadcasts only in .ci/netns");
+
+            using (var phone = new Phone().Start())
+            {
+                phone.Tab(1);
+                phone.Tap("btnAutoDiscover");
+                Assert.Equal("0.0.0.0", phone.Text("txtServerAddress"));
+                Assert.Equal("Toast Auto Discover complete, No Servers found", phone.Shown.Last());
+            }
+            using (var phone = new Phone())
+            {
+                Server(phone, out _);
+                phone.Start().Tab(1);
+                phone.Tap("btnAutoDiscover");
+                Assert.Equal("10.77.0.1", phone.Text("txtServerAddress"));
+                phone.Tap("btnSave");
+                phone.Tab(0);
+                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
+                Assert.Equal("10.77.0.1", phone.Text("lblServerAddress"));
+                Assert.Equal(IPAddress.Parse("10.77.0.1"), ((IPEndPoint)clsClient.TCPclient.Client.RemoteEndPoint).Address);
+            }
+        }
+    }
+}
