@@ -1,5 +1,6 @@
 // The device host: stands in for the phone that runs CountStockMobile. It starts the app as the phone does, runs
-// the main thread, shows the page on top and every alert or toast, and reads a user's actions from standard input:
+// the main thread, shows the page on top after each action and when it changes, and every alert or toast when
+// shown, and reads a user's actions from standard input:
 //   tab N | tap NAME | type NAME TEXT | enter NAME | row N | pick NAME N | back | scan FILE | quit
 // Arguments ADDRESS PORT, when given, set the app's server before it starts, as a phone's set-up would.
 using System;
@@ -52,6 +53,7 @@ static class Program
         string[] words = line.Split(new[] { ' ' }, 3);
         Page page = app.VisiblePage;
         Element Named(string name) => page.Descendants().First(e => e.StyleId == name);
+        shown = null;
         try
         {
             switch (words[0])
@@ -99,7 +101,6 @@ static class Program
             Console.WriteLine("?? " + line + ": " + ex.Message);
             return;
         }
-        Device.BeginInvokeOnMainThread(() => shown = null);
     }
 
     // The page on top, as the screen shows it.

@@ -42,7 +42,7 @@ namespace CountStockMobile.Tests
         {
             using (var phone = new Phone().Start())
             {
-                phone.Tab(1);
+                phone.Tab(2);
                 phone.Type("txtServerAddress", "localhost");
                 phone.Type("txtServerPort", "8123");
                 phone.Tap("btnSave");
@@ -60,7 +60,7 @@ namespace CountStockMobile.Tests
         {
             using (var phone = new Phone().Start())
             {
-                phone.Tab(1);
+                phone.Tab(2);
                 phone.Type("txtServerAddress", "localhost");
                 phone.Type("txtServerPort", port);
                 phone.Tap("btnSave");
@@ -74,7 +74,7 @@ namespace CountStockMobile.Tests
         {
             using (var phone = new Phone().Start())
             {
-                phone.Tab(2);
+                phone.Tab(3);
                 Assert.Equal("About", phone.Top.Title);
                 phone.Tap("btnLearnMore");
                 Assert.Equal("Browser https://www.stockvendor.example", phone.Shown.Single());

@@ -111,7 +111,7 @@ namespace CountStockMobile.Tests
 
             using (var phone = new Phone().Start())
             {
-                phone.Tab(1);
+                phone.Tab(2);
                 phone.Tap("btnAutoDiscover");
                 Assert.Equal("0.0.0.0", phone.Text("txtServerAddress"));
                 Assert.Equal("Toast Auto Discover complete, No Servers found", phone.Shown.Last());
@@ -119,7 +119,7 @@ namespace CountStockMobile.Tests
             using (var phone = new Phone())
             {
                 Server(phone, out _);
-                phone.Start().Tab(1);
+                phone.Start().Tab(2);
                 phone.Tap("btnAutoDiscover");
                 Assert.Equal("10.77.0.1", phone.Text("txtServerAddress"));
                 phone.Tap("btnSave");

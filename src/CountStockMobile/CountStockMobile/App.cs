@@ -12,6 +12,7 @@ namespace CountStockMobile
                 Children =
                 {
                     new NavigationPage(new Dashboard()),
+                    new NavigationPage(new Stocktakes()),
                     new NavigationPage(new Settings()),
                     new NavigationPage(new AboutPage())
                 }

@@ -40,6 +40,7 @@ namespace CountStockMobile.Views
 
         private void BtnLoad_Clicked(object sender, EventArgs e)
         {
+            TxtStockID_Completed(sender, e);
         }
 
         public void SetConnectionandTitle(string sqlStocktakeConnectionString, string strTitle)
@@ -299,6 +300,7 @@ namespace CountStockMobile.Views
 
             lblCounter.Text = "1/1";
 
+            txtStockID.Text = clsSettings.siDetails.strStockID;
             lblStockID.Text = clsSettings.siDetails.strStockID;
             lblStockCode.Text = clsSettings.siDetails.strStockCode;
             lblStockBarcode.Text = clsSettings.siDetails.strBarcode;
