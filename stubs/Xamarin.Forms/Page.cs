@@ -56,22 +56,12 @@ namespace Xamarin.Forms
             VisualElement old = app.Focused;
             app.Focused = this;
             if (old != null && old != this)
-                old.Unfocused?.Invoke(old, new FocusEventArgs(old, false));
+                old.Unfocused?.Invoke(old, new FocusEventArgs());
             return true;
         }
     }
 
-    public class FocusEventArgs : EventArgs
-    {
-        public FocusEventArgs(VisualElement visualElement, bool isFocused)
-        {
-            VisualElement = visualElement;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; }
-        public bool IsFocused { get; }
-    }
+    public class FocusEventArgs : EventArgs { }
 
     public class Page : VisualElement
     {

@@ -97,19 +97,17 @@ namespace Xamarin.Forms
         public void NotifyRowTapped(int index)
         {
             SelectedItem = ItemsSource.Cast<object>().ElementAt(index);
-            ItemTapped?.Invoke(this, new ItemTappedEventArgs(ItemsSource, SelectedItem));
+            ItemTapped?.Invoke(this, new ItemTappedEventArgs(SelectedItem));
         }
     }
 
     public class ItemTappedEventArgs : EventArgs
     {
-        public ItemTappedEventArgs(object group, object item)
+        public ItemTappedEventArgs(object item)
         {
-            Group = group;
             Item = item;
         }
 
-        public object Group { get; }
         public object Item { get; }
     }
 

@@ -23,12 +23,7 @@ namespace Xamarin.Forms.Xaml
     [AttributeUsage(AttributeTargets.All)]
     public sealed class XamlCompilationAttribute : Attribute
     {
-        public XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions)
-        {
-            XamlCompilationOptions = xamlCompilationOptions;
-        }
-
-        public XamlCompilationOptions XamlCompilationOptions { get; set; }
+        public XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions) { }
     }
 
     public static class Extensions
