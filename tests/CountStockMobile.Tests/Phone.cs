@@ -23,10 +23,12 @@ namespace CountStockMobile.Tests
     // queues for the main thread (the Dashboard's timer among it) runs until the test runs the main thread.
     public sealed class Phone : IDisposable
     {
-        public readonly string Documents = Path.Combine(Path.GetTempPath(), "csm-" + Guid.NewGuid().ToString("N"));
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "csm-" + Guid.NewGuid().ToString("N"));
         public readonly int Port = FreePort();
         public readonly List<string> Shown = new List<string>();
         public App App;
+
+        public string Documents => Folder + "/phone";
 
         public Phone(bool withStockList = false)
         {
@@ -151,6 +153,8 @@ namespace CountStockMobile.Tests
             clsSettings.boolisAuthenticated = true;
             clsSettings.boolIsCreatingStocktake = false;
             clsSettings.siDetails = null;
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(Folder, true);
         }
     }
 }

@@ -14,9 +14,9 @@ namespace CountStockMobile.Tests
     {
         static CountStockServer Server(Phone phone, out string inbox)
         {
-            inbox = phone.Documents + "-inbox";
-            Phone.StockList(phone.Documents + "-stock.sqlite");
-            var server = new CountStockServer(phone.Documents + "-stock.sqlite", inbox, phone.Port);
+            inbox = phone.Folder + "/inbox";
+            Phone.StockList(phone.Folder + "/stock.sqlite");
+            var server = new CountStockServer(phone.Folder + "/stock.sqlite", inbox, phone.Port);
             server.Start();
             return server;
         }
@@ -51,7 +51,7 @@ namespace CountStockMobile.Tests
                 Server(phone, out _);
                 Online(phone);
                 Assert.Equal("5", phone.Text("lblStockItems"));
-                using (var connection = new SqliteConnection("Data Source=" + phone.Documents + "-stock.sqlite;Pooling=False"))
+                using (var connection = new SqliteConnection("Data Source=" + phone.Folder + "/stock.sqlite;Pooling=False"))
                 {
                     connection.Open();
                     new SqliteCommand("INSERT INTO Locations VALUES ('Cellar')", connection).ExecuteNonQuery();
