@@ -68,14 +68,14 @@ namespace CountStockMobile.Views
                 return;
             }
 
-            string strConnectionString = clsData.CreateNewStockFile(txtStocktakeName.Text, pkLocation.SelectedItem.ToString());
+            string strName = txtStocktakeName.Text;
+            string strConnectionString = clsData.CreateNewStockFile(strName, pkLocation.SelectedItem.ToString());
             if (strConnectionString == "")
             {
                 await DisplayAlert("Error", "Unable to create the stock count file", "OK");
                 return;
             }
 
-            string strName = txtStocktakeName.Text;
             txtStocktakeName.Text = "";
             await OpenStocktake(strConnectionString, strName);
         }
