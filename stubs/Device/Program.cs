@@ -86,7 +86,11 @@ static class Program
                     Result result = new BarcodeReader().Decode(new System.Drawing.Bitmap(words[1]));
                     Console.WriteLine("** Camera " + (result?.Text ?? "sees no barcode"));
                     if (result != null)
-                        page.Descendants().OfType<ZXingScannerView>().First().RaiseScanResult(result);
+                    {
+                        // The camera decodes on a thread of its own, once for each frame that shows the barcode.
+                        ZXingScannerView camera = page.Descendants().OfType<ZXingScannerView>().First();
+                        new Thread(() => { for (int frame = 0; frame < 2; frame++) camera.RaiseScanResult(result); }).Start();
+                    }
                     break;
                 case "quit":
                     Environment.Exit(0);

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Xamarin.Forms
@@ -11,10 +12,13 @@ namespace Xamarin.Forms
     {
         internal readonly Stack<Page> ModalStack = new Stack<Page>();
         internal VisualElement Focused;
+        readonly Thread mainThread = Thread.CurrentThread;
 
+        // The thread that makes the app is its main thread: as on the device, what awaits there comes back to it.
         public Application()
         {
             Current = this;
+            SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
         }
 
         public static Application Current { get; set; }
@@ -37,8 +41,11 @@ namespace Xamarin.Forms
         }
 
         // Makes a change to what is shown, in Xamarin's order: the page that goes disappears, then the page that comes appears.
+        // As on the device, only the main thread may change it.
         internal Task Switch(Action change)
         {
+            if (Thread.CurrentThread != mainThread)
+                throw new InvalidOperationException("Only the main thread can change the page shown");
             Page old = VisiblePage;
             change();
             if (old != VisiblePage)
@@ -92,6 +99,11 @@ namespace Xamarin.Forms
             action();
             return true;
         }
+    }
+
+    class MainThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => Device.BeginInvokeOnMainThread(() => d(state));
     }
 
     // Platform: what the device's screen shows over the pages: alerts, toasts, the browser.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CountStockMobile.Models;
 using CountStockMobile.Services;
 using CountStockMobile.Views;
@@ -168,9 +169,12 @@ namespace CountStockMobile.Tests
                 phone.Tap("flash");
                 ZXingScannerView camera = phone.Top.Descendants().OfType<ZXingScannerView>().Single();
                 Assert.True(camera.IsTorchOn);
-                camera.RaiseScanResult(new Result("012345678905", null, null, BarcodeFormat.UPC_A));
-                Assert.IsType<CaptureStock>(phone.Top);
-                Assert.True(phone.WaitFor(() => phone.Text("lblStockName") == "White Bread", 2));
+                // The camera reports the code on a thread of its own, once for each frame that shows it.
+                var result = new Result("012345678905", null, null, BarcodeFormat.UPC_A);
+                var frames = new Thread(() => { camera.RaiseScanResult(result); camera.RaiseScanResult(result); });
+                frames.Start();
+                frames.Join();
+                Assert.True(phone.WaitFor(() => phone.Top is CaptureStock && phone.Text("lblStockName") == "White Bread", 2));
                 Assert.Equal("0012345678905", phone.Text("txtStockID"));
             }
         }

@@ -26,6 +26,7 @@ namespace CountStockMobile.Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "csm-" + Guid.NewGuid().ToString("N"));
         public readonly int Port = FreePort();
         public readonly List<string> Shown = new List<string>();
+        readonly SynchronizationContext testContext = SynchronizationContext.Current;
         public App App;
 
         public string Documents => Folder + "/phone";
@@ -153,6 +154,7 @@ namespace CountStockMobile.Tests
             clsSettings.boolisAuthenticated = true;
             clsSettings.boolIsCreatingStocktake = false;
             clsSettings.siDetails = null;
+            SynchronizationContext.SetSynchronizationContext(testContext);
             SqliteConnection.ClearAllPools();
             Directory.Delete(Folder, true);
         }

@@ -2,9 +2,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
 using CountStockMobile.Models;
 using CountStockMobile.Services;
 using Microsoft.Data.Sqlite;
+using Xamarin.Forms;
 using Xunit;
 
 namespace CountStockMobile.Tests
@@ -60,6 +63,25 @@ namespace CountStockMobile.Tests
                 Assert.True(phone.WaitFor(() => phone.Text("lblLocations") == "4"));
                 Assert.Contains("Cellar", clsData.GetLocations());
             }
+            // A server that closes the connection before the whole stock list has come: the app goes Offline.
+            using (var phone = new Phone())
+            {
+                var listener = new TcpListener(IPAddress.Loopback, phone.Port);
+                listener.Start();
+                phone.Start();
+                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
+                using (Socket server = listener.AcceptSocket())
+                {
+                    var request = new byte[1024];
+                    while (!Encoding.ASCII.GetString(request, 0, server.Receive(request)).Contains("!SendStockFile")) { }
+                    var header = new byte[1024];
+                    Encoding.ASCII.GetBytes("Content-length:12288\r\nFilename:data.sqlite").CopyTo(header, 0);
+                    server.Send(header);
+                    server.Send(new byte[100]);
+                }
+                listener.Stop();
+                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline", 7));
+            }
         }
 
         [Fact]
@@ -113,14 +135,19 @@ namespace CountStockMobile.Tests
             {
                 phone.Tab(2);
                 phone.Tap("btnAutoDiscover");
+                Assert.Equal("...Please wait...", phone.Named<Button>("btnAutoDiscover").Text);
+                Assert.True(phone.WaitFor(() => phone.Named<Button>("btnAutoDiscover").IsEnabled, 30));
                 Assert.Equal("0.0.0.0", phone.Text("txtServerAddress"));
                 Assert.Equal("Toast Auto Discover complete, No Servers found", phone.Shown.Last());
             }
-            using (var phone = new Phone())
+            // The server comes up after the phone has failed to reach it.
+            using (var phone = new Phone().Start())
             {
+                phone.Pump(500);
                 Server(phone, out _);
-                phone.Start().Tab(2);
+                phone.Tab(2);
                 phone.Tap("btnAutoDiscover");
+                Assert.True(phone.WaitFor(() => phone.Named<Button>("btnAutoDiscover").IsEnabled));
                 Assert.Equal("10.77.0.1", phone.Text("txtServerAddress"));
                 phone.Tap("btnSave");
                 phone.Tab(0);

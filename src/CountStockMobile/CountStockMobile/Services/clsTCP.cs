@@ -327,11 +327,17 @@ namespace CountStockMobile.Services
             {
                 receiveBuffer = new byte[bufferSize];
                 currentPacketLength = socket.Receive(receiveBuffer, SocketFlags.Partial);
+                if (currentPacketLength == 0)
+                    break;
                 fStream.Write(receiveBuffer, 0, currentPacketLength);
                 receiveFileLength = receiveFileLength - currentPacketLength;
             }
             fStream.Close();
             fStream.Dispose();
+
+            //The server closed the connection before the whole file came
+            if (receiveFileLength > 0)
+                throw new SocketException((int)SocketError.ConnectionReset);
 
             //Tell the server that the file was received
             byte[] sendingBuffer = Encoding.ASCII.GetBytes("action:!filereceived\r\n" + "Filename:" +

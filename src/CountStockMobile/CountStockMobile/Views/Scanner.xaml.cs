@@ -52,16 +52,19 @@ namespace CountStockMobile.Views
 		/// Funcion que se activa cuando se detecta un codigo
 		/// </summary>
 		/// <param name="result"></param>
-		private async void ZxScanner_OnScanResult(ZXing.Result result)
+		private void ZxScanner_OnScanResult(ZXing.Result result)
 		{
+			//Llega en un hilo de fondo, a veces varias veces por codigo: paramos el scanner
+			zxScanner.IsScanning = false;
+
 			//Guardamos el texto del codigo scaneado en la variable general para su uso mas adelante
 			clsSettings.strCode = result.Text;
 
 			//Mostrar en consola
 			Console.WriteLine(result.Text);
 
-			//Cerramos el modal
-			await this.Navigation.PopModalAsync();
+			//Cerramos el modal, en el hilo principal
+			Device.BeginInvokeOnMainThread(async () => await this.Navigation.PopModalAsync());
 
 		}
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms.Xaml;
 
@@ -58,7 +59,7 @@ namespace CountStockMobile.Views
                                 udpClient.Client.ReceiveTimeout = 10000;
                                 try
                                 {
-                                    var ServerResponse = udpClient.Receive(ref ServerEp);
+                                    var ServerResponse = await Task.Run(() => udpClient.Receive(ref ServerEp));
                                     if (Encoding.ASCII.GetString(ServerResponse).Equals("CountStockServer"))
                                     {
                                         txtServerAddress.Text = ServerEp.Address.ToString();
