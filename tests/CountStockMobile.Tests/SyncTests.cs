@@ -24,6 +24,20 @@ namespace CountStockMobile.Tests
             return server;
         }
 
+        // A server of the test's own on the phone's port, once the app has connected and asked for the stock list.
+        static Socket AskedForTheStockList(Phone phone, TcpListener listener)
+        {
+            listener.Start();
+            phone.Start();
+            Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
+            Socket server = listener.AcceptSocket();
+            var request = new byte[1024];
+            while (!Encoding.ASCII.GetString(request, 0, server.Receive(request)).Contains("!SendStockFile")) { }
+            return server;
+        }
+
+        static byte[] StockListHeader(int length) => Encoding.ASCII.GetBytes(("Content-length:" + length + "\r\nFilename:data.sqlite").PadRight(1024, '\0'));
+
         static Phone Online(Phone phone)
         {
             phone.Start();
@@ -67,16 +81,9 @@ namespace CountStockMobile.Tests
             using (var phone = new Phone())
             {
                 var listener = new TcpListener(IPAddress.Loopback, phone.Port);
-                listener.Start();
-                phone.Start();
-                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
-                using (Socket server = listener.AcceptSocket())
+                using (Socket server = AskedForTheStockList(phone, listener))
                 {
-                    var request = new byte[1024];
-                    while (!Encoding.ASCII.GetString(request, 0, server.Receive(request)).Contains("!SendStockFile")) { }
-                    var header = new byte[1024];
-                    Encoding.ASCII.GetBytes("Content-length:12288\r\nFilename:data.sqlite").CopyTo(header, 0);
-                    server.Send(header);
+                    server.Send(StockListHeader(12288));
                     server.Send(new byte[100]);
                 }
                 listener.Stop();
@@ -122,6 +129,21 @@ namespace CountStockMobile.Tests
                 Assert.True(phone.WaitFor(() => Directory.Exists(phone.Documents + "/Stocktakes/Warehouse/Archive")));
                 Assert.Single(Directory.GetFiles(inbox + "/Warehouse", "* Asked.sqlite"));
                 Assert.Empty(Directory.GetFiles(phone.Documents + "/Stocktakes/Warehouse"));
+            }
+            // A server that asks in the same send as the stock list: the list keeps its length, and the app answers.
+            using (var phone = new Phone())
+            {
+                clsData.CreateNewStockFile("Asked", "Warehouse");
+                var listener = new TcpListener(IPAddress.Loopback, phone.Port);
+                using (Socket server = AskedForTheStockList(phone, listener))
+                {
+                    server.Send(StockListHeader(100).Concat(new byte[100]).Concat(Encoding.ASCII.GetBytes("!SendStocktake")).ToArray());
+                    server.ReceiveTimeout = 5000;
+                    var request = new byte[1024];
+                    while (!Encoding.ASCII.GetString(request, 0, server.Receive(request)).Contains("Content-length:")) { }
+                }
+                listener.Stop();
+                Assert.Equal(100, new FileInfo(phone.Documents + "/data.sqlite").Length);
             }
         }
 

@@ -326,7 +326,7 @@ namespace CountStockMobile.Services
             while (receiveFileLength > 0)
             {
                 receiveBuffer = new byte[bufferSize];
-                currentPacketLength = socket.Receive(receiveBuffer, SocketFlags.Partial);
+                currentPacketLength = socket.Receive(receiveBuffer, Math.Min(bufferSize, receiveFileLength), SocketFlags.Partial);
                 if (currentPacketLength == 0)
                     break;
                 fStream.Write(receiveBuffer, 0, currentPacketLength);
