@@ -25,15 +25,22 @@ namespace CountStockMobile.Tests
         }
 
         // A server of the test's own on the phone's port, once the app has connected and asked for the stock list.
-        static Socket AskedForTheStockList(Phone phone, TcpListener listener)
+        static Socket AskedForTheStockList(Phone phone)
         {
+            var listener = new TcpListener(IPAddress.Loopback, phone.Port);
             listener.Start();
             phone.Start();
             Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
             Socket server = listener.AcceptSocket();
-            var request = new byte[1024];
-            while (!Encoding.ASCII.GetString(request, 0, server.Receive(request)).Contains("!SendStockFile")) { }
+            listener.Stop();
+            ReceiveUntil(server, "!SendStockFile");
             return server;
+        }
+
+        static void ReceiveUntil(Socket server, string message)
+        {
+            var received = new byte[1024];
+            while (!Encoding.ASCII.GetString(received, 0, server.Receive(received)).Contains(message)) { }
         }
 
         static byte[] StockListHeader(int length) => Encoding.ASCII.GetBytes(("Content-length:" + length + "\r\nFilename:data.sqlite").PadRight(1024, '\0'));
@@ -80,13 +87,11 @@ namespace CountStockMobile.Tests
             // A server that closes the connection before the whole stock list has come: the app goes Offline.
             using (var phone = new Phone())
             {
-                var listener = new TcpListener(IPAddress.Loopback, phone.Port);
-                using (Socket server = AskedForTheStockList(phone, listener))
+                using (Socket server = AskedForTheStockList(phone))
                 {
                     server.Send(StockListHeader(12288));
                     server.Send(new byte[100]);
                 }
-                listener.Stop();
                 Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline", 7));
             }
         }
@@ -134,15 +139,12 @@ namespace CountStockMobile.Tests
             using (var phone = new Phone())
             {
                 clsData.CreateNewStockFile("Asked", "Warehouse");
-                var listener = new TcpListener(IPAddress.Loopback, phone.Port);
-                using (Socket server = AskedForTheStockList(phone, listener))
+                using (Socket server = AskedForTheStockList(phone))
                 {
                     server.Send(StockListHeader(100).Concat(new byte[100]).Concat(Encoding.ASCII.GetBytes("!SendStocktake")).ToArray());
                     server.ReceiveTimeout = 5000;
-                    var request = new byte[1024];
-                    while (!Encoding.ASCII.GetString(request, 0, server.Receive(request)).Contains("Content-length:")) { }
+                    ReceiveUntil(server, "Content-length:");
                 }
-                listener.Stop();
                 Assert.Equal(100, new FileInfo(phone.Documents + "/data.sqlite").Length);
             }
         }
