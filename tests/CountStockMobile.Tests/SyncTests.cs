@@ -84,8 +84,8 @@ namespace CountStockMobile.Tests
                 Assert.True(phone.WaitFor(() => phone.Text("lblLocations") == "4"));
                 Assert.Contains("Cellar", clsData.GetLocations());
             }
-            // A server that closes the connection before the whole stock list has come: the app goes Offline.
-            using (var phone = new Phone())
+            // A server that closes the connection before the whole stock list has come: the app goes Offline and keeps its list.
+            using (var phone = new Phone(withStockList: true))
             {
                 using (Socket server = AskedForTheStockList(phone))
                 {
@@ -93,6 +93,7 @@ namespace CountStockMobile.Tests
                     server.Send(new byte[100]);
                 }
                 Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline", 7));
+                Assert.Equal(5, clsData.CountStockItems());
             }
         }
 

@@ -320,7 +320,7 @@ namespace CountStockMobile.Services
             int currentPacketLength = 0;
 
             Directory.CreateDirectory(Path.GetDirectoryName(filename));
-            FileStream fStream = new FileStream(filename, FileMode.Create);
+            FileStream fStream = new FileStream(filename + ".part", FileMode.Create);
 
             //read and save file
             while (receiveFileLength > 0)
@@ -338,6 +338,10 @@ namespace CountStockMobile.Services
             //The server closed the connection before the whole file came
             if (receiveFileLength > 0)
                 throw new SocketException((int)SocketError.ConnectionReset);
+
+            //Only a whole file takes the place of the one before it
+            File.Copy(filename + ".part", filename, true);
+            File.Delete(filename + ".part");
 
             //Tell the server that the file was received
             byte[] sendingBuffer = Encoding.ASCII.GetBytes("action:!filereceived\r\n" + "Filename:" +
