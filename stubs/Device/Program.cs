@@ -77,7 +77,11 @@ static class Program
                     page.Descendants().OfType<ListView>().First().NotifyRowTapped(int.Parse(words[1]));
                     break;
                 case "pick":
-                    ((Picker)Named(words[1])).SelectedIndex = int.Parse(words[2]);
+                    var picker = (Picker)Named(words[1]);
+                    int index = int.Parse(words[2]);
+                    if (index < 0 || index >= (picker.ItemsSource?.Count ?? 0))
+                        throw new ArgumentOutOfRangeException(words[2], "the picker shows no such item");
+                    picker.SelectedIndex = index;
                     break;
                 case "back":
                     app.SendBackButtonPressed();
