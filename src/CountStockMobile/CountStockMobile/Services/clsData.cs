@@ -109,7 +109,6 @@ namespace CountStockMobile.Services
                     cmdGetStock.Dispose();
                     connection.Close();
                     connection.Dispose();
-                    List<clsStockItem> lStockItem = new List<clsStockItem>();
                     return DataTableToStockItem(dtItems);
 
                 }
@@ -235,8 +234,7 @@ namespace CountStockMobile.Services
                     {
                         CommandType = System.Data.CommandType.Text
                     };
-                    var i = 0;
-                    i = Convert.ToInt32(oCmd.ExecuteScalar());
+                    var i = Convert.ToInt32(oCmd.ExecuteScalar());
                     oCmd.Dispose();
                     oConn.Close();
                     oConn.Dispose();
@@ -359,7 +357,6 @@ namespace CountStockMobile.Services
                     cmdSelect.Dispose();
                     connection.Close();
                     connection.Dispose();
-                    List<clsStockItem> lStockItem = new List<clsStockItem>();
                     return DataTableToStockItem(dtItems);
 
                 }
