@@ -209,7 +209,6 @@ namespace CountStockMobile.Views
         private void ValidateStockID()
         {
             ClearStockItem();
-            clsStockItem SearchResult = new clsStockItem();
 
             if (txtStockID.Text.Replace(" ", "") != "")
             {
