@@ -60,9 +60,9 @@ namespace CountStockMobile.Views
             
             int intActiveStocktakes = 0;
 
-            foreach(string strDatabaseName in lstLocations)
+            foreach(string strLocation in lstLocations)
             {
-                DirectoryInfo diStocktakeDir = new DirectoryInfo(clsSettings.strDocumentsPath + "/Stocktakes/" + strDatabaseName);
+                DirectoryInfo diStocktakeDir = new DirectoryInfo(clsSettings.strDocumentsPath + "/Stocktakes/" + strLocation);
                 if(diStocktakeDir.Exists)
                 {
                     FileInfo[] fiStocktakeDbs = diStocktakeDir.GetFiles("*.sqlite");
