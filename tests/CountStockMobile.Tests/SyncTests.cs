@@ -33,6 +33,7 @@ namespace CountStockMobile.Tests
             Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
             Socket server = listener.AcceptSocket();
             listener.Stop();
+            server.ReceiveTimeout = 5000;
             ReceiveUntil(server, "!SendStockFile");
             return server;
         }
@@ -40,7 +41,9 @@ namespace CountStockMobile.Tests
         static void ReceiveUntil(Socket server, string message)
         {
             var received = new byte[1024];
-            while (!Encoding.ASCII.GetString(received, 0, server.Receive(received)).Contains(message)) { }
+            int count;
+            while ((count = server.Receive(received)) > 0 && !Encoding.ASCII.GetString(received, 0, count).Contains(message)) { }
+            Assert.NotEqual(0, count);
         }
 
         static byte[] StockListHeader(int length) => Encoding.ASCII.GetBytes(("Content-length:" + length + "\r\nFilename:data.sqlite").PadRight(1024, '\0'));
@@ -143,7 +146,6 @@ namespace CountStockMobile.Tests
                 using (Socket server = AskedForTheStockList(phone))
                 {
                     server.Send(StockListHeader(100).Concat(new byte[100]).Concat(Encoding.ASCII.GetBytes("!SendStocktake")).ToArray());
-                    server.ReceiveTimeout = 5000;
                     ReceiveUntil(server, "Content-length:");
                 }
                 Assert.Equal(100, new FileInfo(phone.Documents + "/data.sqlite").Length);
