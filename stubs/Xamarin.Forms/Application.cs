@@ -12,7 +12,7 @@ namespace Xamarin.Forms
     {
         internal readonly Stack<Page> ModalStack = new Stack<Page>();
         internal VisualElement Focused;
-        readonly Thread mainThread = Thread.CurrentThread;
+        internal readonly Thread mainThread = Thread.CurrentThread;
 
         // The thread that makes the app is its main thread: as on the device, what awaits there comes back to it.
         public Application()

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Xamarin.Forms
@@ -50,9 +51,12 @@ namespace Xamarin.Forms
 
         public event EventHandler<FocusEventArgs> Unfocused;
 
+        // As on the device, only the main thread may focus a view.
         public bool Focus()
         {
             Application app = Application.Current;
+            if (Thread.CurrentThread != app.mainThread)
+                throw new InvalidOperationException("Only the main thread can focus a view");
             VisualElement old = app.Focused;
             app.Focused = this;
             if (old != null && old != this)
