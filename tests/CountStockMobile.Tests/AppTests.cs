@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CountStockMobile.Models;
@@ -24,10 +25,16 @@ namespace CountStockMobile.Tests
         [Fact]
         public void StartOpensTheDashboardOnTheSettingsFile()
         {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
             using (var phone = new Phone().Start())
             {
                 Assert.Equal("Dashboard", phone.Top.Title);
+                Console.SetOut(log);
                 Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline"));
+                Console.SetOut(console);
+                // No stock list yet: the count of its items is 0, and why is in the log.
+                Assert.Contains("no such table: Stock", log.ToString());
                 Assert.Equal("127.0.0.1", phone.Text("lblServerAddress"));
                 Assert.Equal(phone.Port.ToString(), phone.Text("lblServerPort"));
                 Assert.Equal(new[] { "0", "0", "0" }, new[] { "lblLocations", "lblStockItems", "lblActiveStockCounts" }.Select(phone.Text));

@@ -145,6 +145,8 @@ namespace CountStockMobile.Tests
             {
                 phone.Tap("btnSearch");
                 Assert.IsType<Search>(phone.Top);
+                // The search box takes the focus once the page is up.
+                phone.Pump(600);
                 phone.Tap("btnSearch");
                 Assert.Equal(5, phone.Named<ListView>("lvStock").ItemsSource.Cast<object>().Count());
                 phone.Type("txtSearch", "cola");
@@ -164,6 +166,11 @@ namespace CountStockMobile.Tests
         {
             using (Phone phone = NewCount())
             {
+                // The scanner closed with the back key lets the camera go.
+                phone.Tap("btnCamera");
+                ZXingScannerView closed = phone.Top.Descendants().OfType<ZXingScannerView>().Single();
+                phone.App.SendBackButtonPressed();
+                Assert.False(closed.IsScanning);
                 phone.Tap("btnCamera");
                 Assert.IsType<Scanner>(phone.Top);
                 phone.Tap("flash");

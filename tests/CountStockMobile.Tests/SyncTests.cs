@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using CountStockMobile.Models;
 using CountStockMobile.Services;
 using Microsoft.Data.Sqlite;
@@ -25,14 +26,17 @@ namespace CountStockMobile.Tests
         }
 
         // A server of the test's own on the phone's port, once the app has connected and asked for the stock list.
-        static Socket AskedForTheStockList(Phone phone)
+        static Socket AskedForTheStockList(Phone phone, bool reconnected = false)
         {
             var listener = new TcpListener(IPAddress.Loopback, phone.Port);
             listener.Start();
-            phone.Start();
+            if (!reconnected)
+                phone.Start();
             Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Online"));
             Socket server = listener.AcceptSocket();
             listener.Stop();
+            if (reconnected)
+                phone.Tap("btnGetStockList");
             server.ReceiveTimeout = 5000;
             ReceiveUntil(server, "!SendStockFile");
             return server;
@@ -98,6 +102,28 @@ namespace CountStockMobile.Tests
                 Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline", 7));
                 Assert.Equal(5, clsData.CountStockItems());
             }
+            // A server that resets the connection partway through the stock list: the app lets the part of it go at
+            // once; then it connects again, and the next list, its header in two parts, is saved whole.
+            using (var phone = new Phone(withStockList: true))
+            {
+                using (Socket server = AskedForTheStockList(phone))
+                {
+                    server.Send(StockListHeader(12288).Concat(new byte[100]).ToArray());
+                    server.LingerState = new LingerOption(true, 0);
+                }
+                Assert.True(phone.WaitFor(() => !clsClient.boolIsConnected, 7));
+                new FileStream(phone.Documents + "/data.sqlite.part", FileMode.Create).Dispose();
+                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline", 7));
+                using (Socket server = AskedForTheStockList(phone, reconnected: true))
+                {
+                    byte[] header = StockListHeader(100);
+                    server.Send(header, 16, SocketFlags.None);
+                    Thread.Sleep(500);
+                    server.Send(header.Skip(16).Concat(new byte[100]).ToArray());
+                    ReceiveUntil(server, "!filereceived");
+                }
+                Assert.Equal(100, new FileInfo(phone.Documents + "/data.sqlite").Length);
+            }
         }
 
         [Fact]
@@ -161,9 +187,11 @@ namespace CountStockMobile.Tests
             using (var phone = new Phone().Start())
             {
                 phone.Tab(2);
+                int udpSockets = File.ReadAllLines("/proc/net/udp").Length;
                 phone.Tap("btnAutoDiscover");
                 Assert.Equal("...Please wait...", phone.Named<Button>("btnAutoDiscover").Text);
                 Assert.True(phone.WaitFor(() => phone.Named<Button>("btnAutoDiscover").IsEnabled, 30));
+                Assert.Equal(udpSockets, File.ReadAllLines("/proc/net/udp").Length);
                 Assert.Equal("0.0.0.0", phone.Text("txtServerAddress"));
                 Assert.Equal("Toast Auto Discover complete, No Servers found", phone.Shown.Last());
             }

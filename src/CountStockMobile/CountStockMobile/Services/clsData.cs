@@ -240,8 +240,9 @@ namespace CountStockMobile.Services
                     oConn.Dispose();
                     return i;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
                     oConn.Close();
                     oConn.Dispose();
                     return 0;

@@ -107,7 +107,7 @@ namespace CountStockMobile.Services
                     string strData = "";
                     string strNewDataFile = clsSettings.strDocumentsPath + "/data.sqlite";
                     bytes = new byte[bufferSize];
-                    socket.Receive(bytes);
+                    int intReceived = socket.Receive(bytes);
                     strData = Encoding.ASCII.GetString(bytes);
                     if (strData.Contains("!ERROR"))
                     {
@@ -171,6 +171,10 @@ namespace CountStockMobile.Services
                     }
                     else
                     {
+                        //A file's header is bufferSize bytes long, and may come in more than one part
+                        for (int intPart = intReceived; intPart > 0 && intReceived < bufferSize; intReceived += intPart)
+                            intPart = socket.Receive(bytes, intReceived, bufferSize - intReceived, SocketFlags.None);
+                        strData = Encoding.ASCII.GetString(bytes);
                         ReceiveFile(strData, bufferSize, strNewDataFile, socket, "data.sqlite");
                     }
                 }
@@ -323,17 +327,23 @@ namespace CountStockMobile.Services
             FileStream fStream = new FileStream(filename + ".part", FileMode.Create);
 
             //read and save file
-            while (receiveFileLength > 0)
+            try
             {
-                receiveBuffer = new byte[bufferSize];
-                currentPacketLength = socket.Receive(receiveBuffer, Math.Min(bufferSize, receiveFileLength), SocketFlags.Partial);
-                if (currentPacketLength == 0)
-                    break;
-                fStream.Write(receiveBuffer, 0, currentPacketLength);
-                receiveFileLength = receiveFileLength - currentPacketLength;
+                while (receiveFileLength > 0)
+                {
+                    receiveBuffer = new byte[bufferSize];
+                    currentPacketLength = socket.Receive(receiveBuffer, Math.Min(bufferSize, receiveFileLength), SocketFlags.Partial);
+                    if (currentPacketLength == 0)
+                        break;
+                    fStream.Write(receiveBuffer, 0, currentPacketLength);
+                    receiveFileLength = receiveFileLength - currentPacketLength;
+                }
             }
-            fStream.Close();
-            fStream.Dispose();
+            finally
+            {
+                fStream.Close();
+                fStream.Dispose();
+            }
 
             //The server closed the connection before the whole file came
             if (receiveFileLength > 0)

@@ -104,6 +104,11 @@ namespace CountStockMobile.Views
 		protected override void OnDisappearing()
 		{
 			base.OnDisappearing();
+			if (zxScanner != null)
+			{
+				//Stop scanning
+				zxScanner.IsScanning = false;
+			}
 		}
 	}
 }

@@ -32,7 +32,7 @@ namespace CountStockMobile.Views
             base.OnAppearing();
 
             await Task.Delay(500);
-            await Task.Run(() =>
+            Device.BeginInvokeOnMainThread(() =>
             {
                 txtSearch.Focus();
             });

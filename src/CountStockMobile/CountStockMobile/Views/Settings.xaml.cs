@@ -71,6 +71,10 @@ namespace CountStockMobile.Views
                                 {
                                     await this.DisplayToastAsync("Exception :" + ex.Message, 3000);
                                 }
+                                finally
+                                {
+                                    udpClient.Close();
+                                }
                             }
                         }
                     }
