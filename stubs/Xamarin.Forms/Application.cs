@@ -12,7 +12,7 @@ namespace Xamarin.Forms
     {
         internal readonly Stack<Page> ModalStack = new Stack<Page>();
         internal VisualElement Focused;
-        internal readonly Thread mainThread = Thread.CurrentThread;
+        readonly Thread mainThread = Thread.CurrentThread;
 
         // The thread that makes the app is its main thread: as on the device, what awaits there comes back to it.
         public Application()
@@ -44,8 +44,7 @@ namespace Xamarin.Forms
         // As on the device, only the main thread may change it.
         internal Task Switch(Action change)
         {
-            if (Thread.CurrentThread != mainThread)
-                throw new InvalidOperationException("Only the main thread can change the page shown");
+            OnMainThreadOnly("change the page shown");
             Page old = VisiblePage;
             change();
             if (old != VisiblePage)
@@ -54,6 +53,12 @@ namespace Xamarin.Forms
                 VisiblePage?.SendAppearing();
             }
             return Task.CompletedTask;
+        }
+
+        internal void OnMainThreadOnly(string what)
+        {
+            if (Thread.CurrentThread != mainThread)
+                throw new InvalidOperationException("Only the main thread can " + what);
         }
     }
 

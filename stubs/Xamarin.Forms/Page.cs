@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Xamarin.Forms
@@ -55,8 +54,7 @@ namespace Xamarin.Forms
         public bool Focus()
         {
             Application app = Application.Current;
-            if (Thread.CurrentThread != app.mainThread)
-                throw new InvalidOperationException("Only the main thread can focus a view");
+            app.OnMainThreadOnly("focus a view");
             VisualElement old = app.Focused;
             app.Focused = this;
             if (old != null && old != this)
