@@ -31,8 +31,9 @@ namespace CountStockMobile.Tests
             {
                 Assert.Equal("Dashboard", phone.Top.Title);
                 Console.SetOut(log);
-                Assert.True(phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline"));
+                bool offline = phone.WaitFor(() => phone.Text("lblServerStatus") == "Offline");
                 Console.SetOut(console);
+                Assert.True(offline);
                 // No stock list yet: the count of its items is 0, and why is in the log.
                 Assert.Contains("no such table: Stock", log.ToString());
                 Assert.Equal("127.0.0.1", phone.Text("lblServerAddress"));
